@@ -1,0 +1,204 @@
+using System;
+using XNua.LuaParser;
+using XNua;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal static class LuaNative
+{
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* lua_topointer(lua_State* arg0, int arg1);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void lua_remove(lua_State* arg0, int arg1);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* lua_tostring(lua_State* arg0, int arg1);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int lua_gettop(lua_State* arg0);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void lua_close(lua_State* arg0);
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe lua_State* lua_open();
+
+    internal static unsafe sbyte* ReadChunk(lua_State* L, void* u, uint* size)
+    {
+        // The userdata is a LoadFx read as raw bytes: offset 0 holds the buffer pointer, offset 4
+        // its length, offset 8 a one-byte "already served" flag.
+        XNua.LuaParser.LoadFx* fxPtr = (XNua.LuaParser.LoadFx*)u;
+        byte* fx = (byte*)fxPtr;
+        // Lua keeps calling the reader until it returns null or a zero size, so the whole buffer
+        // is handed over on the first call and every later call ends the stream.
+        if (fx[8] == 0)
+        {
+            fx[8] = (byte)1;
+            *(int*)size = *(int*)(fx + 4);
+            // A zero length yields a null pointer, which Lua reads as end of input.
+            return (sbyte*)(((uint)*(int*)size > 0) ? *(int*)fx : 0);
+        }
+        return null;
+    }
+
+    internal static unsafe int WriteChunk(lua_State* L, void* p, uint size, void* u)
+    {
+        // The userdata must be a GCHandle to a Stream, allocated and kept alive by the caller for
+        // the whole dump.
+        GCHandle handle = GCHandle.FromIntPtr(new IntPtr(u));
+        Stream target = (Stream)handle.Target;
+        // Each chunk is copied out of native memory because the pointer is only valid during this
+        // callback.
+        byte[] buffer = new byte[(int)size];
+        Marshal.Copy(new IntPtr(p), buffer, 0, (int)size);
+        target.Write(buffer, 0, (int)size);
+        // Returns nonzero on every chunk.
+        return 1;
+    }
+}
+
+namespace XNua.LuaParser
+{
+    /// <summary>
+    /// Holds a raw pointer into memory owned by the Lua state; it does not keep that state alive,
+    /// so it must not outlive the Parser that produced it.
+    /// </summary>
+    public class ProtoWrapper
+    {
+        private unsafe global::Proto* proto;
+
+        public unsafe ProtoWrapper(global::Proto* proto)
+        {
+            this.Proto = proto;
+        }
+
+        public unsafe global::Proto* Proto
+        {
+            get
+            {
+				global::Proto* proto = this.proto;
+				return proto;
+            }
+            set
+            {
+				global::Proto* proto = value;
+                this.proto = proto;
+            }
+        }
+    }
+
+    public class ParseException : Exception
+    {
+        private string lineNum;
+        private string messageText;
+
+        public ParseException(string source, string lineNum, string messageText)
+        {
+            this.Source = source;
+            this.LineNum = lineNum;
+            this.MessageText = messageText;
+        }
+
+        public string LineNum
+        {
+            get
+            {
+                string text = this.lineNum;
+                return text;
+            }
+            set
+            {
+                string text = value;
+                this.lineNum = text;
+            }
+        }
+
+        public string MessageText
+        {
+            get
+            {
+                string str = this.messageText;
+                return str;
+            }
+            set
+            {
+                string text = value;
+                this.messageText = text;
+            }
+        }
+    }
+
+    public partial class Parser : IDisposable
+    {
+        /// <summary>
+        /// True only when this instance opened the state itself; a state passed in by the caller is
+        /// never closed here.
+        /// </summary>
+        private bool ownState;
+        private unsafe lua_State* L;
+
+
+        public unsafe Parser(lua_State* l)
+        {
+            this.ownState = false;
+            this.L = l;
+        }
+
+        public unsafe Parser()
+        {
+            this.ownState = true;
+            this.L = LuaNative.lua_open();
+        }
+
+        private unsafe void CloseState()
+        {
+            if (this.ownState)
+            {
+                LuaNative.lua_close(this.L);
+            }
+        }
+
+        public unsafe ProtoWrapper ParseFile(string filename)
+        {
+            string input = null;
+            // The whole file is read into memory, and the file name is passed on as the chunk name
+            // used in error messages.
+            input = File.ReadAllText(filename);
+            ProtoWrapper wrapper;
+            wrapper = ParseString(input, filename);
+            return wrapper;
+        }
+
+        /// <summary>
+        /// For example, "out/app.dll" is split into directory "out", name "app" and extension
+        /// ".dll".
+        /// </summary>
+        public void ByteCodeToIL(Stream input, string filepath)
+        {
+            string str;
+            string str2 = null;
+            str = null;
+            string str3 = null;
+            str2 = Path.GetFileNameWithoutExtension(filepath);
+            str = Path.GetExtension(filepath);
+            str3 = Path.GetDirectoryName(filepath);
+            XNuaCompiler.ProduceAssembly(input, str3, str2, str);
+        }
+
+        /// <summary>
+        /// No finalizer is declared, so the native state is closed only when Dispose is called
+        /// explicitly.
+        /// </summary>
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                this.CloseState();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
