@@ -4,9 +4,6 @@ using System.Collections.Generic;
 
 namespace XNua
 {
-  delegate object ConvToCLR (ref LuaValue val);
-  delegate void ConvToLua (LuaState L, int index, object val);
-  delegate LuaValue ConvFromCLR (object val);
 
   /// <summary>
   /// Converter tables between script values and .NET types, keyed by exact Type. Unknown types fall

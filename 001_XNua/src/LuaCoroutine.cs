@@ -40,6 +40,7 @@ namespace XNua
             // The thread starts at once but blocks in Start until the first Resume releases
             // ResumeHandle.
             coThread = new Thread(Start);
+            coThread.IsBackground = true;
             coThread.Start();
         }
 
@@ -174,7 +175,10 @@ namespace XNua
         }
         public override int Execute(LuaState L)
         {
+            // Resume skips the slot at Base as the coroutine's: here that is the wrapper's own slot.
+            L.Stack.Base--;
             int result = coWrapped.Resume(L);
+            L.Stack.Base++;
             // The flag sits result slots below Top; on success it is hidden by returning one fewer
             // value.
             if (L.Stack.Values[L.Stack.Top - result].O == TrueClass.Instance)

@@ -155,7 +155,7 @@ namespace XNua
 							L.Stack.Check(3);
 							
 							L.Stack.Top += 3;
-							MetaMethod.Call(L,1,L.Stack.Top-2);
+							MetaMethod.Call(L,1,L.Stack.Top-2-L.Stack.Base);
 							
 							// Call was asked for one result; Top is stepped back so that result is
 							// read and then dropped from the stack.
@@ -210,7 +210,7 @@ namespace XNua
 					L.Stack.Check(4);
 					L.Stack.Top += 4;
 
-					MetaMethod.Call(L,1,L.Stack.Top-3);
+					MetaMethod.Call(L,0,L.Stack.Top-3-L.Stack.Base);
 					return;
 				}
 				// otherwise try doing the recursive operation...

@@ -104,7 +104,7 @@ namespace XNua {
                 LuaReference y = callmethod.O;
                 if (y != null && y != NilClass.Instance) {
                     // faz a pilha ficar "correta"
-                    for (int i = L.Stack.Top; i > L.Stack.Base + firstArg; i--)
+                    for (int i = L.Stack.Top; i >= L.Stack.Base + firstArg; i--)
                         L.Stack.Values[i] = L.Stack.Values[i - 1];
                     // existe uma posição livre no inicio dos argumentos
                     L.Stack.Top++;

@@ -565,7 +565,7 @@ namespace XNua {
             LuaTable table = (LuaTable)o1.Value.O;
             // A table that already has a numeric "n" keeps its size in that field; otherwise the
             // size goes into SizeN.
-            int size = (int)table["n"].ToNumber();
+            double size = table["n"].ToNumber();
             if (size >= 0) {
                 this.pushstring("n");
                 this.pushnumber(n);

@@ -11,7 +11,7 @@ namespace XNua {
         /// the caller.
         /// </summary>
         public override int Execute(LuaState L) {
-            int i = L.Stack.Base;
+            int i = 1;
             int end = L.Stack.Top - 1;
             L.Stack[end] = L.Stack.typename(i);
             return 1;
