@@ -6,35 +6,51 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
+/// <summary>
+/// The native Lua state and function prototype, opaque to managed code.
+/// </summary>
+public struct lua_State
+{
+}
+
+public struct Proto
+{
+}
+
+internal unsafe delegate sbyte* lua_Chunkreader(lua_State* L, void* u, uint* size);
+internal unsafe delegate int lua_Chunkwriter(lua_State* L, void* p, uint size, void* u);
+
 internal static class LuaNative
 {
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* lua_topointer(lua_State* arg0, int arg1);
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe void lua_remove(lua_State* arg0, int arg1);
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe sbyte* lua_tostring(lua_State* arg0, int arg1);
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe int lua_gettop(lua_State* arg0);
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe void lua_close(lua_State* arg0);
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe lua_State* lua_open();
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int lua_load(lua_State* L, lua_Chunkreader reader, void* data, string chunkname);
+    [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void luaU_dump(lua_State* L, Proto* f, lua_Chunkwriter writer, void* data);
 
     internal static unsafe sbyte* ReadChunk(lua_State* L, void* u, uint* size)
     {
-        // The userdata is a LoadFx read as raw bytes: offset 0 holds the buffer pointer, offset 4
-        // its length, offset 8 a one-byte "already served" flag.
-        XNua.LuaParser.LoadFx* fxPtr = (XNua.LuaParser.LoadFx*)u;
-        byte* fx = (byte*)fxPtr;
+        // The userdata is a LoadFx: the buffer, its length and an "already served" flag.
+        XNua.LuaParser.LoadFx* fx = (XNua.LuaParser.LoadFx*)u;
         // Lua keeps calling the reader until it returns null or a zero size, so the whole buffer
         // is handed over on the first call and every later call ends the stream.
-        if (fx[8] == 0)
+        if (!fx->Served)
         {
-            fx[8] = (byte)1;
-            *(int*)size = *(int*)(fx + 4);
+            fx->Served = true;
+            *(int*)size = fx->Length;
             // A zero length yields a null pointer, which Lua reads as end of input.
-            return (sbyte*)(((uint)*(int*)size > 0) ? *(int*)fx : 0);
+            return fx->Length > 0 ? fx->Buffer : null;
         }
         return null;
     }
@@ -57,6 +73,16 @@ internal static class LuaNative
 
 namespace XNua.LuaParser
 {
+    /// <summary>
+    /// What ReadChunk hands to lua_load: the buffer, its length, and whether it was served.
+    /// </summary>
+    internal unsafe struct LoadFx
+    {
+        public sbyte* Buffer;
+        public int Length;
+        public bool Served;
+    }
+
     /// <summary>
     /// Holds a raw pointer into memory owned by the Lua state; it does not keep that state alive,
     /// so it must not outlive the Parser that produced it.
