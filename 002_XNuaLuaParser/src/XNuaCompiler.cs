@@ -84,6 +84,8 @@ namespace XNua.LuaParser
             f.IsVararg = reader.ReadByte() != 0;
             f.MaxStackSize = reader.ReadByte();
             int n = reader.ReadInt32();
+            reader.ReadBytes(4 * n);
+            n = reader.ReadInt32();
             for (int i = 0; i < n; i++)
             {
                 ReadString(reader, sizeT);
@@ -91,7 +93,10 @@ namespace XNua.LuaParser
                 reader.ReadInt32();
             }
             n = reader.ReadInt32();
-            reader.ReadBytes(4 * n);
+            for (int i = 0; i < n; i++)
+            {
+                ReadString(reader, sizeT);
+            }
             f.Constants = new object[reader.ReadInt32()];
             for (int i = 0; i < f.Constants.Length; i++)
             {

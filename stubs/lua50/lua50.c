@@ -472,8 +472,14 @@ static const char *xlate_one(Proto *f, int pc, const int *pos, Out *o)
       if (c == 0) return "a table constructor this long";   /* C in the next word */
       for (k = 1; k <= b; k++) {
         int n = num_const(f, (c - 1) * 50.0 + k);
-        if (n > 261) return "a table constructor this long";
-        emit(o, ABC(OP_SETTABLE, a, 250 + n, a + k));
+        if (n <= 261) {
+          emit(o, ABC(OP_SETTABLE, a, 250 + n, a + k));
+        } else {                                 /* past 261: LOADK into the free R(A+B+1) */
+          if (a + b + 1 >= 250) return "a table constructor this high in the stack";
+          if (f->maxstack < a + b + 2) f->maxstack = a + b + 2;
+          emit(o, ABX(OP_LOADK, a + b + 1, n));
+          emit(o, ABC(OP_SETTABLE, a, a + b + 1, a + k));
+        }
       }
     }
     break;
@@ -663,9 +669,10 @@ static void dump_func(Buf *b, const Proto *f, const char *parent)
   put_byte(b, f->nparams);
   put_byte(b, f->vararg);
   put_byte(b, f->maxstack);
-  put_int(b, 0);                                 /* locvars: none */
   put_int(b, f->ncode);
   for (i = 0; i < f->ncode; i++) put_int(b, f->lines[i]);
+  put_int(b, 0);                                 /* locvars: none */
+  put_int(b, 0);                                 /* upvalue names: none */
   put_int(b, f->nk);
   for (i = 0; i < f->nk; i++) {
     const Const *k = &f->k[i];

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using XNua;
 using XNua.LuaParser;
@@ -87,6 +88,41 @@ namespace XNua.Tests
             object[] results = new object[1];
             ((LuaFunction)Activator.CreateInstance(assembly.GetType("chunk"), L.Globals)).Call(L, new object[0], results);
             Assert.Equal(2.0, results[0]);
+        }
+
+        [Fact]
+        public void ChunkInLua50sOwnLayoutWithLocvarsAndUpvalueNames()
+        {
+            // local a = 1; local function f() return a end; return f() + 41
+            MemoryStream chunk = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(chunk);
+            Action<string> str = s => { w.Write((long)(s == null ? 0 : s.Length + 1)); if (s != null) w.Write(System.Text.Encoding.ASCII.GetBytes(s + "\0")); };
+            Func<LuaOpCode, int, int, int, int> abc = (op, a, b, c) => (int)op | a << OpSizes.POS_A | b << OpSizes.POS_B | c << OpSizes.POS_C;
+            Action<int[]> ints = v => { w.Write(v.Length); foreach (int i in v) w.Write(i); };
+            w.Write(new byte[] { 0x1b, (byte)'L', (byte)'u', (byte)'a', 0x50, 1, 4, 8, 4, 6, 8, 9, 9, 8 });
+            w.Write(3.14159265358979323846e7);
+            str("=lua50"); w.Write(0); w.Write(new byte[] { 0, 0, 0, 3 });
+            ints(new int[8]);
+            w.Write(2); str("a"); w.Write(1); w.Write(8); str("f"); w.Write(3); w.Write(8);
+            w.Write(0);
+            w.Write(2); w.Write((byte)3); w.Write(1.0); w.Write((byte)3); w.Write(41.0);
+            w.Write(1);
+            str(null); w.Write(1); w.Write(new byte[] { 1, 0, 0, 2 });
+            ints(new int[3]); w.Write(0); w.Write(1); str("a"); w.Write(0); w.Write(0);
+            ints(new[] { abc(LuaOpCode.OP_GETUPVAL, 0, 0, 0), abc(LuaOpCode.OP_RETURN, 0, 2, 0), abc(LuaOpCode.OP_RETURN, 0, 1, 0) });
+            ints(new[] { abc(LuaOpCode.OP_LOADK, 0, 0, 0), abc(LuaOpCode.OP_CLOSURE, 1, 0, 0), abc(LuaOpCode.OP_MOVE, 0, 0, 0),
+                abc(LuaOpCode.OP_MOVE, 2, 1, 0), abc(LuaOpCode.OP_CALL, 2, 1, 2), abc(LuaOpCode.OP_ADD, 2, 2, 251),
+                abc(LuaOpCode.OP_RETURN, 2, 2, 0), abc(LuaOpCode.OP_RETURN, 0, 1, 0) });
+            chunk.Position = 0;
+            string path = Path.Combine(Directory.CreateTempSubdirectory("xnua-lua50").FullName, "lua50.dll");
+            using (Parser parser = new Parser())
+            {
+                parser.ByteCodeToIL(chunk, path);
+            }
+            LuaState L = new LuaState();
+            object[] results = new object[1];
+            ((LuaFunction)Activator.CreateInstance(Assembly.LoadFrom(path).GetType("lua50"), L.Globals)).Call(L, new object[0], results);
+            Assert.Equal(42.0, results[0]);
         }
 
         [Fact]
@@ -199,6 +235,10 @@ namespace XNua.Tests
             Assert.Equal(new object[] { 70.0, 32.0, 33.0, 51.0, 70.0, 43.0, 3.0 }, Compiled.Run(
                 "local function three() return 1, 2, 3 end local t = {" + items + "} local u = {" + items.Substring(0, 110) + ", three()} " +
                 "return table.getn(t), t[32], t[33], t[51], t[70], table.getn(u), u[43]"));
+            string numbers = string.Join(",", System.Linq.Enumerable.Range(1, 300));
+            string strings = string.Join(",", System.Linq.Enumerable.Range(1, 300).Select(i => "'s" + i + "'"));
+            Assert.Equal(new object[] { 300.0, 64.0, 100.0, 300.0, "s51", "s300" }, Compiled.Run(
+                "local t = {" + numbers + "} local s = {" + strings + "} return table.getn(t), t[64], t[100], t[300], s[51], s[300]"));
         }
 
         [Fact]
