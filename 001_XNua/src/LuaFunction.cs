@@ -25,14 +25,20 @@ namespace XNua {
 
         /// <summary>
         /// Sets up the frame, runs Execute, then copies the last n values down to Base - 1 and
-        /// restores the caller's Base.
+        /// restores the caller's Base, which an exception leaving Execute restores too.
         /// </summary>
         public override int Call(LuaState L, int nResults, int firstArg) {
             // primeiro inclui a função na área da pilha
             CallInfo cinfo = new CallInfo();
             PreCall(L, firstArg, ref cinfo);
             // depois executa de fato
-            int n = this.Execute(L);
+            int n;
+            try {
+                n = this.Execute(L);
+            } catch {
+                L.Stack.Base = cinfo.LastBase;
+                throw;
+            }
             // move tudo de ultima para primeira posição
             int firstResult = L.Stack.Top - n;
             // por fim reliza a "limpeza"

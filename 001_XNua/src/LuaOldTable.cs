@@ -82,17 +82,17 @@ namespace XNua
 					// Entries stored by a weak table hold WeakReference objects, so the targets
 					// are unwrapped here before reinsertion; a collected target yields a null
 					// cast.
-					this[(LuaValue)((WeakReference)item.Key).Target] = (LuaValue)((WeakReference)item.Value).Target;
+					this[(LuaValue)Strong(item.Key)] = (LuaValue)Strong(item.Value);
 				}
 				// if old is weak keys we don't need to extract reference so...
 				else if(oldWeakKeys)
 				{
-					this[(LuaValue)((WeakReference)item.Key).Target] = (LuaValue)item.Value;
+					this[(LuaValue)Strong(item.Key)] = (LuaValue)item.Value;
 				}
 				// if old is weak values we don't extract key...
 				else if(oldWeakValues)
 				{
-					this[(LuaValue)item.Key] = (LuaValue)((WeakReference)item.Value).Target;
+					this[(LuaValue)item.Key] = (LuaValue)Strong(item.Value);
 				}
 				else // old was strong key strong value...
 				{
@@ -232,7 +232,7 @@ namespace XNua
 					// have to extract value from weak reference?
 					if(this.weakValues)
 					{
-						value = ((WeakReference)value).Target;
+						value = Strong(value);
 						if(value!=null)
 						{
 							return (LuaValue)value;
@@ -256,21 +256,42 @@ namespace XNua
 				{
 					// Keys are wrapped in a fresh WeakReference on every write, so
 					// WeakHashComparer must match by target for overwrites to find the old entry.
-					this.hash[new WeakReference(index)] = new WeakReference(value);
+					this.hash[Weak(index)] = Weak(value);
 				}
 				else if(weakKeys)
 				{
-					this.hash[new WeakReference(index)] = value;
+					this.hash[Weak(index)] = value;
 				}
 				else if(weakValues)
 				{
-					this.hash[index] = new WeakReference(value);
+					this.hash[index] = Weak(value);
 				}
 				else
 				{
 					this.hash[index] = value;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Lua drops only objects from a weak table: a number or a string is kept as it is, an
+		/// object through a weak reference to the object itself.
+		/// </summary>
+		private static object Weak(LuaValue v)
+		{
+			return v.O==null || v.O.Tag==LuaTypes.LUA_TSTRING ? (object)v : new WeakReference(v.O);
+		}
+
+		/// <summary>
+		/// A stored key or value as a boxed LuaValue; null once its weak target is collected.
+		/// </summary>
+		internal static object Strong(object stored)
+		{
+			WeakReference weak = stored as WeakReference;
+			if(weak==null)
+				return stored;
+			object target = weak.Target;
+			return target==null ? null : (object)new LuaValue((LuaReference)target);
 		}
 
         public override string ToString()

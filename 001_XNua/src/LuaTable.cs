@@ -59,7 +59,7 @@ namespace XNua
 				IDictionaryEnumerator iter = GetEnumerator();
 				while (iter.MoveNext())
 				{
-					object key = iter.Key is WeakReference ? ((WeakReference)iter.Key).Target : iter.Key;
+					object key = Strong(iter.Key);
 					if (key == null) continue;
 					LuaValue k = (LuaValue)key;
 					double d = k.O == null ? k.N : 0;

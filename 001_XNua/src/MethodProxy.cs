@@ -72,8 +72,8 @@ namespace XNua
 	}
 
 	/// <summary>
-	/// Several overloads under one name; each call runs the first whose parameters take the given
-	/// arguments by count and kind.
+	/// Several overloads under one name; each call runs, of those whose parameters take the given
+	/// arguments by count and kind, the one that matches them most exactly (the first on a tie).
 	/// </summary>
 	public class OverloadedMethodProxy : MethodProxy
 	{
@@ -86,17 +86,29 @@ namespace XNua
 
 		public override int Execute(LuaState L)
 		{
+			MethodBase best = null;
+			int bestMatch = -1;
 			foreach (MethodBase method in methods)
 			{
-				if (Takes(L, method))
+				int match = Match(L, method);
+				if (match > bestMatch)
 				{
-					return Invoke(L, method);
+					best = method;
+					bestMatch = match;
 				}
 			}
-			throw new RuntimeException("no overload takes the given arguments");
+			if (best == null)
+			{
+				throw new RuntimeException("no overload takes the given arguments");
+			}
+			return Invoke(L, best);
 		}
 
-		private static bool Takes(LuaState L, MethodBase method)
+		/// <summary>
+		/// -1 when the parameters do not take the arguments, else how many of them have the
+		/// argument's own type (a number's is double).
+		/// </summary>
+		private static int Match(LuaState L, MethodBase method)
 		{
 			int first = L.Stack.Base;
 			if (!method.IsStatic && !method.IsConstructor)
@@ -106,8 +118,9 @@ namespace XNua
 			ParameterInfo[] parameters = method.GetParameters();
 			if (L.Stack.Top - first != parameters.Length)
 			{
-				return false;
+				return -1;
 			}
+			int match = 0;
 			for (int i = 0; i < parameters.Length; i++)
 			{
 				Type type = parameters[i].ParameterType;
@@ -116,24 +129,30 @@ namespace XNua
 					type = type.GetElementType();
 				}
 				LuaValue val = L.Stack.Values[first + i];
-				bool takes;
+				bool takes, exact;
 				if (val.O == null)
 				{
 					// a number
 					takes = type == typeof(object) || type == typeof(decimal) || (type.IsPrimitive && type != typeof(bool));
+					exact = type == typeof(double);
 				}
 				else
 				{
 					// a string, a boolean, nil or a wrapped object
 					object o = val.O.CLRObject;
 					takes = o == null ? !type.IsValueType : type.IsInstanceOfType(o);
+					exact = o != null && o.GetType() == type;
 				}
 				if (!takes)
 				{
-					return false;
+					return -1;
+				}
+				if (exact)
+				{
+					match++;
 				}
 			}
-			return true;
+			return match;
 		}
 	}
 }

@@ -26,22 +26,21 @@ namespace XNua {
 
         }
         /// <summary>
-        /// Pushes a value only for a table argument missing year, month or day. In every other case
-        /// it still reports one result without pushing.
+        /// Pushes the current time for no argument, nil, or a table missing year, month or day.
+        /// For any other argument it still reports one result without pushing.
         /// </summary>
         public override int Execute(LuaState L) {
-            if (L.Stack[L.Stack.Base].O != null) {
-                if (L.Stack[L.Stack.Base].O is LuaTable) {
-                    LuaTable d = (LuaTable)L.Stack[L.Stack.Base].O;
-                    if (d["year"].O == NilClass.Instance
+            LuaValue arg = L.Stack.Top > L.Stack.Base ? L.Stack[L.Stack.Base] : new LuaValue(NilClass.Instance);
+            if (arg.O != null) {
+                LuaTable d = arg.O as LuaTable;
+                if (arg.O == NilClass.Instance || (d != null && (d["year"].O == NilClass.Instance
                         || d["month"].O == NilClass.Instance
-                        || d["day"].O == NilClass.Instance) {
-                        // call os.time() with no parameters.
-                        double time = (double) (DateTime.Now.ToFileTime() * 0.0000001);
-                        // the Lua Time since 1/1/1970 and .Net since 1/1/1601
-                        L.Stack[L.Stack.Top] = time;
-                        L.Stack.Top++;
-                    } 
+                        || d["day"].O == NilClass.Instance))) {
+                    // call os.time() with no parameters.
+                    // Lua counts the time in seconds since 1970-01-01 UTC
+                    double time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    L.Stack[L.Stack.Top] = time;
+                    L.Stack.Top++;
                 }
             }
             return 1;

@@ -159,13 +159,10 @@ namespace XNua
   /// </summary>
   public class LoadAssembly : LuaFunction
   {
-    public static ArrayList Assemblies;
+    public static ArrayList Assemblies = ArrayList.Synchronized (new ArrayList ());
     public LoadAssembly (LuaReference globals) :
       base (globals)
     {
-      // Every new instance replaces the static list, so assemblies loaded through an earlier
-      // instance are no longer visible to ImportType.
-      Assemblies = ArrayList.Synchronized (new ArrayList ());
     }
 
     public override int Execute (LuaState L)
@@ -235,14 +232,17 @@ namespace XNua
     public Next (LuaReference globals) : base (globals) { }
 
     /// <summary>
-    /// The first argument must be a table, or the cast throws. The second argument is taken as the
-    /// iteration cursor. GetNext updates the cursor and the node array it refers to.
+    /// The first argument must be a table, or the cast throws. The second argument is the key
+    /// the walk goes on after (nil or none: the first), found by walking GetNext up to it.
     /// </summary>
     public override int Execute (LuaState L)
     {
       LuaTable t = (LuaTable) (L.Stack[L.Stack.Base].O);
-      int i = (int) (L.Stack[L.Stack.Base + 1].ToNumber ());
+      LuaValue key = L.Stack.Top > L.Stack.Base + 1 ? L.Stack[L.Stack.Base + 1] : new LuaValue (NilClass.Instance);
+      int i = -1;
       Node[] structure = null;
+      if (key.O != NilClass.Instance)
+        while (t.GetNext (ref structure, ref i) && !structure[i].key.Equals (key)) { }
 
       if (t.GetNext (ref structure, ref i))
       {

@@ -10,26 +10,14 @@ namespace XNua
   {
     public static readonly WeakHashComparer Instance = new WeakHashComparer ();
     /// <summary>
-    /// The first argument must be a LuaValue. A weak reference whose target has been collected
-    /// never matches.
+    /// Either argument may be a weak reference (Hashtable passes the stored key first). A weak
+    /// reference whose target has been collected never matches.
     /// </summary>
     bool System.Collections.IEqualityComparer.Equals (object x, object y)
     {
-      LuaValue li = (LuaValue) x;
-
-      if (y is WeakReference)
-      {
-        object target = ((WeakReference) y).Target;
-        if (target != null)
-        {
-          LuaValue lz = (LuaValue) target;
-          return li.Equals (lz);
-        }
-        else
-          return false;
-      }
-      else
-        return (x.Equals (y));
+      x = LuaOldTable.Strong (x);
+      y = LuaOldTable.Strong (y);
+      return x != null && y != null && x.Equals (y);
     }
 
     int System.Collections.IEqualityComparer.GetHashCode (object obj)

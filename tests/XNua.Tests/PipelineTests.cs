@@ -197,6 +197,27 @@ namespace XNua.Tests
         }
 
         [Fact]
+        public void NextGoesOnAfterAStringKey()
+        {
+            Assert.Equal(new object[] { 4.0, 33.0 }, Compiled.Run(@"
+                local n, sum = 0, 0
+                for k, v in next, {x = 1, y = 2, 10, 20} do
+                    n = n + 1; sum = sum + v
+                    if n > 10 then break end
+                end
+                return n, sum"));
+        }
+
+        [Fact]
+        public void AssembliesLoadedBeforeACoroutineStayVisible()
+        {
+            Assert.Equal(new object[] { true }, Compiled.Run(@"
+                load_assembly('System.Private.CoreLib')
+                coroutine.create(function() end)
+                return import_type('System.Math') ~= nil"));
+        }
+
+        [Fact]
         public void FunctionsArgumentsAndResults()
         {
             Assert.Equal(new object[] { 2.0, "p", "q", "r", 1.0, 4.0, 3.0, "done", 1.0, 2.0, 3.0 }, Compiled.Run(@"
@@ -298,6 +319,20 @@ namespace XNua.Tests
                 "return {} < {}", "for i = 1, {} do end", "undefined.field = 1" };
             foreach (string script in scripts)
                 Assert.Throws<RuntimeException>(() => Compiled.Run(script));
+
+            LuaState L = new LuaState();
+            Compiled.Run(L, "function add(a, b) return a + b end function fail(x) return x.y end");
+            LuaFunction add = (LuaFunction)L.Globals["add"].O, fail = (LuaFunction)L.Globals["fail"].O;
+            object[] results = new object[1];
+            L.Stack.Values[0] = fail;
+            L.Stack.Values[1] = 1.0;
+            L.Stack.Top = 2;
+            Assert.Equal(-1, fail.PCall(L, 1, 1));
+            add.Call(L, new object[] { 2.0, 3.0 }, results);
+            Assert.Equal(5.0, results[0]);
+            Assert.Throws<RuntimeException>(() => fail.Call(L, new object[] { 1.0 }, results));
+            add.Call(L, new object[] { 2.0, 3.0 }, results);
+            Assert.Equal(5.0, results[0]);
         }
 
         [Fact]

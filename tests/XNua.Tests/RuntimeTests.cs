@@ -260,8 +260,9 @@ namespace XNua.Tests
         {
             double clock = (double)Lua.Call(L, G("os")["clock"])[0];
             Assert.InRange(clock, 0, 3600);
-            double time = (double)Lua.CallV(L, G("os")["time"], new LuaTable())[0];
-            Assert.InRange(time, (DateTime.Now.ToFileTime() - 1e8) * 1e-7, (DateTime.Now.ToFileTime() + 1e8) * 1e-7);
+            double now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            foreach (LuaValue[] args in new[] { new LuaValue[] { NilClass.Instance }, new LuaValue[0], new LuaValue[] { new LuaTable() } })
+                Assert.InRange((double)Lua.CallV(L, G("os")["time"], args)[0], now - 10, now + 10);
         }
 
         [Fact]
@@ -296,6 +297,43 @@ namespace XNua.Tests
             L.Stack.Values[2] = TrueClass.Instance;
             L.Stack.Top = 3;
             Assert.Equal(-1, describe.PCall(L, 1, 1));
+        }
+
+        [Fact]
+        public void OverloadsTakeTheMostExactMatch()
+        {
+            Lua.Call(L, G("load_assembly"), "System.Private.CoreLib");
+            LuaValue math = Lua.Run(L, G("import_type").O, "System.Math")[0];
+            Assert.Equal(2.5, Lua.CallV(L, math.O[L, "Abs"], -2.5)[0]);
+            Assert.Equal(2.5, Lua.CallV(L, math.O[L, "Max"], 1.5, 2.5)[0]);
+            LuaValue sb = Lua.Run(L, Lua.Run(L, G("import_type").O, "System.Text.StringBuilder")[0].O)[0];
+            Lua.CallV(L, sb.O[L, "Append"], sb, 42.0);
+            Assert.Equal("42", sb.CLRObject.ToString());
+        }
+
+        [Fact]
+        public void WeakTablesKeepWhatIsStillHeld()
+        {
+            LuaTable key = new LuaTable(), value = new LuaTable();
+            foreach (string mode in new[] { "k", "v" })
+            {
+                LuaTable t = new LuaTable(), meta = new LuaTable();
+                t["a"] = 1.0;
+                t["b"] = 2.0;
+                t[key] = value;
+                meta[MetaMethods.Mode] = mode;
+                t.Metatable = meta;
+                t["a"] = 3.0;
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                Assert.Equal(3.0, t["a"].N);
+                Assert.Same(value, t[key].O);
+                double sum = 0;
+                for (LuaValue[] r = Lua.Run(L, G("next").O, t, NilClass.Instance); r.Length == 2 && sum < 1000; r = Lua.Run(L, G("next").O, t, r[0]))
+                    sum += r[1].O == null ? r[1].N : 100;
+                Assert.Equal(105.0, sum);
+            }
         }
 
         [Fact]
