@@ -27,7 +27,9 @@ namespace XNua {
         }
         /// <summary>
         /// Pushes the current time for no argument, nil, or a table missing year, month or day.
-        /// For any other argument it still reports one result without pushing.
+        /// For a table with year, month and day it pushes the time of that local date, with hour
+        /// 12, min 0 and sec 0 when absent. For any other argument it still reports one result
+        /// without pushing.
         /// </summary>
         public override int Execute(LuaState L) {
             LuaValue arg = L.Stack.Top > L.Stack.Base ? L.Stack[L.Stack.Base] : new LuaValue(NilClass.Instance);
@@ -40,6 +42,13 @@ namespace XNua {
                     // Lua counts the time in seconds since 1970-01-01 UTC
                     double time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     L.Stack[L.Stack.Top] = time;
+                    L.Stack.Top++;
+                } else if (d != null) {
+                    DateTime date = new DateTime((int)d["year"].ToNumber(), (int)d["month"].ToNumber(), (int)d["day"].ToNumber(),
+                        d["hour"].O == NilClass.Instance ? 12 : (int)d["hour"].ToNumber(),
+                        d["min"].O == NilClass.Instance ? 0 : (int)d["min"].ToNumber(),
+                        d["sec"].O == NilClass.Instance ? 0 : (int)d["sec"].ToNumber(), DateTimeKind.Local);
+                    L.Stack[L.Stack.Top] = (double)new DateTimeOffset(date).ToUnixTimeSeconds();
                     L.Stack.Top++;
                 }
             }

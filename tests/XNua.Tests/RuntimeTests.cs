@@ -266,6 +266,17 @@ namespace XNua.Tests
         }
 
         [Fact]
+        public void OsTimeOfADateTable()
+        {
+            LuaTable midnight = new LuaTable(), noon = new LuaTable();
+            midnight["year"] = 2000.0; midnight["month"] = 1.0; midnight["day"] = 1.0; midnight["hour"] = 0.0;
+            noon["year"] = 2000.0; noon["month"] = 1.0; noon["day"] = 2.0;
+            double t0 = (double)Lua.CallV(L, G("os")["time"], midnight)[0];
+            Assert.Equal(946684800 - TimeZoneInfo.Local.GetUtcOffset(new DateTime(2000, 1, 1)).TotalSeconds, t0);
+            Assert.Equal(129600.0, (double)Lua.CallV(L, G("os")["time"], noon)[0] - t0);
+        }
+
+        [Fact]
         public void ClrInterop()
         {
             Assert.Empty(Lua.Call(L, G("load_assembly"), "XNua.Tests"));
