@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace XNua
 {
@@ -87,7 +88,7 @@ namespace XNua
     /// <returns>The resulting string</returns>
     public string ToStr ()
     {
-      return (O == null) ? N.ToString () : O.ToString ();
+      return (O == null) ? N.ToString (CultureInfo.InvariantCulture) : O.ToString ();
     }
 
 
@@ -193,7 +194,7 @@ namespace XNua
 
     public override string ToString ()
     {
-      return (O == null) ? N.ToString () : O.ToString ();
+      return (O == null) ? N.ToString (CultureInfo.InvariantCulture) : O.ToString ();
     }
 
 
@@ -290,9 +291,8 @@ namespace XNua
     {
       try
       {
-        // Parses with the current culture, so "1.5" can fail under a locale that uses a comma as
-        // the decimal separator. Failure returns NaN rather than throwing.
-        return double.Parse (s);
+        // Lua reads numbers with a dot whatever the locale. Failure returns NaN rather than throwing.
+        return double.Parse (s, CultureInfo.InvariantCulture);
       }
       catch
       {

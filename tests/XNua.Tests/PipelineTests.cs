@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -158,6 +159,19 @@ namespace XNua.Tests
         public void Concatenation()
         {
             Assert.Equal(new object[] { "n=1/2.5", "ab12" }, Compiled.Run("local x = 'b' return 'n=' .. 1 .. '/' .. 2.5, 'a' .. x .. 1 .. 2"));
+        }
+
+        [Fact]
+        public void NumbersReadAndWriteWithADotUnderACommaLocale()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try {
+                Assert.Equal(new object[] { "1.5", 1.5, 4.5, "2.5" },
+                    Compiled.Run("return tostring(1.5), tonumber('1.5'), '3.5' + 1, 10 / 4 .. ''"));
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
