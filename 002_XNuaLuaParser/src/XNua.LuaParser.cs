@@ -179,6 +179,7 @@ namespace XNua.LuaParser
             if (this.ownState)
             {
                 LuaNative.lua_close(this.L);
+                this.ownState = false;
             }
         }
 
