@@ -87,10 +87,10 @@ namespace XNua {
             // -1 keeps every result; PosCall only stops copying at Top.
             int n = Call(L, -1, 0);
             // Fills at most results.Length entries; extra results are ignored and missing ones
-            // leave their entries untouched.
+            // leave their entries untouched. A result past returnTypes is not converted.
             for (int i = 0; i < results.Length && i < n; i++) {
                 // pois tem argumento que não retorna como os esperados
-                if (returnTypes != null)
+                if (returnTypes != null && i < returnTypes.Length)
                     results[i] = TypeChecker.GetToCLRConv(returnTypes[i]).Invoke(ref L.Stack.Values[L.Stack.Top - n + i]);
                 else
                     results[i] = L.Stack.Values[L.Stack.Top - n + i].CLRObject;

@@ -75,13 +75,15 @@ namespace XNua
 			while(iter.MoveNext())
 			{
 				DictionaryEntry item = iter.Entry;
+				// An entry whose weak key or value was collected is gone, so it is not reinserted.
+				if(Strong(item.Key)==null || Strong(item.Value)==null)
+					continue;
 
 				// if it's both, we need we need to put both weak references
 				if(oldWeakKeys && oldWeakValues!=false)
 				{
 					// Entries stored by a weak table hold WeakReference objects, so the targets
-					// are unwrapped here before reinsertion; a collected target yields a null
-					// cast.
+					// are unwrapped here before reinsertion.
 					this[(LuaValue)Strong(item.Key)] = (LuaValue)Strong(item.Value);
 				}
 				// if old is weak keys we don't need to extract reference so...
@@ -146,13 +148,11 @@ namespace XNua
 						// just do a rollback and use recursion
 						if(MetaMethod.Tag==LuaTypes.LUA_TFUNCTION)
 						{
-							// Function, table and key are written before Check(3), so these slots
-							// must already exist above Top.
+							// Check(3) makes room above Top for function, table and key.
+							L.Stack.Check(3);
 							L.Stack.Values[L.Stack.Top].O = MetaMethod;
 							L.Stack.Values[L.Stack.Top+1].O = this;
 							L.Stack.Values[L.Stack.Top+2] = index;
-
-							L.Stack.Check(3);
 							
 							L.Stack.Top += 3;
 							MetaMethod.Call(L,1,L.Stack.Top-2-L.Stack.Base);
@@ -202,12 +202,12 @@ namespace XNua
 				// if it's a function, call it
 				if(MetaMethod.Tag==LuaTypes.LUA_TFUNCTION)
 				{
+					L.Stack.Check(4);
 					L.Stack.Values[L.Stack.Top].O = MetaMethod;
 					L.Stack.Values[L.Stack.Top+1].O = this;
 					L.Stack.Values[L.Stack.Top+2] = index;
 					L.Stack.Values[L.Stack.Top+3] = value;
 		
-					L.Stack.Check(4);
 					L.Stack.Top += 4;
 
 					MetaMethod.Call(L,0,L.Stack.Top-3-L.Stack.Base);

@@ -68,9 +68,9 @@ namespace XNua {
         #region Stack index operation
         /// <summary>
         /// Resolves a non-positive index. A plain negative index reads Values[Top + idx]. An
-        /// upvalue pseudo-index maps to slot GLOBALSINDEX - idx of the closure stored at Base - 1,
-        /// so -10002 becomes upvalue 1. It returns null when that slot is out of range or when no
-        /// closure sits below Base.
+        /// upvalue pseudo-index maps to slot GLOBALSINDEX - idx - 1 of the closure stored at
+        /// Base - 1, so -10002 becomes upvalue 1, slot 0. It returns null when that slot is out of
+        /// range or when no closure sits below Base.
         /// </summary>
         internal LuaValue? negindex(int idx) {
             if (idx > REGISTRYINDEX) {
@@ -85,8 +85,8 @@ namespace XNua {
                         if (Values[Base - 1].O is LuaClosure) {
                             LuaClosure fn = (LuaClosure)Values[Base - 1].O;
                             // Turns a pseudo-index into an upvalue array index. This must match
-                            // upvalueindex, which applies the same formula.
-                            idx = GLOBALSINDEX - idx;
+                            // upvalueindex, whose upvalue 1 is the array's slot 0.
+                            idx = GLOBALSINDEX - idx - 1;
                             if (idx >= fn.UpVals.Length)
                                 return null;
                             return fn.UpVals[idx].Value;
@@ -254,8 +254,8 @@ namespace XNua {
         /// </summary>
         public bool isstring(int idx) {
             LuaValue? o = A_indexAcceptable(idx);
-            // Reads .O without checking IsReference, so this assumes the slot holds a reference.
-            return o == null ? false : o.Value.O.Tag == LuaTypes.LUA_TSTRING;
+            // An inline number has no reference, so it is not a string.
+            return o == null || !o.Value.IsReference ? false : o.Value.O.Tag == LuaTypes.LUA_TSTRING;
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace XNua {
         /// </summary>
         public bool isuserdata(int idx) {
             LuaValue? o = A_indexAcceptable(idx);
-            return o == null ? false : o.Value.O.Tag == LuaTypes.LUA_TUSERDATA || o.Value.O.Tag == LuaTypes.LUA_TLIGHTUSERDATA;
+            return o == null || !o.Value.IsReference ? false : o.Value.O.Tag == LuaTypes.LUA_TUSERDATA || o.Value.O.Tag == LuaTypes.LUA_TLIGHTUSERDATA;
         }
 
         /// <summary>
@@ -536,6 +536,8 @@ namespace XNua {
             if (o1 == null || !o1.Value.IsReference || o1.Value.O.Tag != LuaTypes.LUA_TTABLE)
                 return -1;
             LuaTable t = (LuaTable)o1.Value.O;
+            // A top-relative index is made absolute, as the pushes below move Top.
+            if (idx < 0 && idx > REGISTRYINDEX) idx = gettop() + idx + 1;
             // Pushes "n" as the key, which rawget replaces with t.n; aux_checkint then pops it,
             // leaving the stack unchanged.
             this.pushstring("n");
@@ -563,6 +565,7 @@ namespace XNua {
                 return;
 
             LuaTable table = (LuaTable)o1.Value.O;
+            if (t < 0 && t > REGISTRYINDEX) t = gettop() + t + 1;
             // A table that already has a numeric "n" keeps its size in that field; otherwise the
             // size goes into SizeN.
             double size = table["n"].ToNumber();

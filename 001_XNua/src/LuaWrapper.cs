@@ -67,7 +67,7 @@ namespace XNua
 					}
 					else
 					{
-						members[key] = member;
+						lock (members) members[key] = member;
 						return member.GetValue(wrapped);
 					}
 				}
@@ -98,7 +98,7 @@ namespace XNua
 					}
 					else
 					{
-						members[key] = member;
+						lock (members) members[key] = member;
 						member.SetValue(wrapped, value);
 					}
 				}

@@ -306,7 +306,7 @@ namespace XNua
       {
         return (0 > s.CompareTo (((LuaString) r).CLRObject));
       }
-      catch (InvalidCastException)
+      catch (SystemException)
       {
         throw new RuntimeException ("trying to compare incompatible values");
       }
@@ -318,7 +318,7 @@ namespace XNua
       {
         return (0 < s.CompareTo (((LuaString) r).CLRObject));
       }
-      catch (InvalidCastException)
+      catch (SystemException)
       {
         throw new RuntimeException ("trying to compare incompatible values");
       }

@@ -7,13 +7,12 @@ namespace XNua {
 
         }
         /// <summary>
-        /// Only minutes, seconds and milliseconds of wall time are counted, so the value wraps
-        /// every hour. For example, 12:34.5 gives 754.5.
+        /// The processor time this process has used, in seconds, as C's clock() counts it.
         /// </summary>
         public override int Execute(LuaState L) {
 
             double d;
-            d = (DateTime.Now.Minute * 60d + DateTime.Now.Second + DateTime.Now.Millisecond / 1000d);
+            d = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.TotalSeconds;
 
             L.Stack[L.Stack.Top++] = d;
             return 1;
@@ -28,11 +27,12 @@ namespace XNua {
         /// <summary>
         /// Pushes the current time for no argument, nil, or a table missing year, month or day.
         /// For a table with year, month and day it pushes the time of that local date, with hour
-        /// 12, min 0 and sec 0 when absent. For any other argument it still reports one result
-        /// without pushing.
+        /// 12, min 0 and sec 0 when absent. Any other argument is a runtime error, as in Lua.
         /// </summary>
         public override int Execute(LuaState L) {
             LuaValue arg = L.Stack.Top > L.Stack.Base ? L.Stack[L.Stack.Base] : new LuaValue(NilClass.Instance);
+            if (arg.O == null || (arg.O != NilClass.Instance && !(arg.O is LuaTable)))
+                throw new RuntimeException("bad argument #1 to `time' (table expected)");
             if (arg.O != null) {
                 LuaTable d = arg.O as LuaTable;
                 if (arg.O == NilClass.Instance || (d != null && (d["year"].O == NilClass.Instance

@@ -32,6 +32,9 @@ namespace XNua
 					System.Threading.Monitor.Enter(_syncobj);
 				}
 				_count--;
+				// One Set may stand for several releases: a slot still free wakes the next waiter.
+				if (_count > 0)
+					autoResetEvent.Set();
 			}
 		}
 

@@ -66,6 +66,7 @@ namespace XNua.Tests
                 Assert.Equal("bad.lua", e.Source);
                 Assert.Equal("2", e.LineNum);
                 Assert.Contains("near", e.MessageText);
+                parser.Dispose();
             }
             File.Delete(file);
         }
@@ -261,6 +262,12 @@ namespace XNua.Tests
                 for i = 1, 3 do fns[i] = function() return i end end
                 for _, v in ipairs({1, 2, 3}) do local w = v; kept[v] = function() return w end end
                 return before, get(), fns[1]() .. fns[2]() .. fns[3](), kept[1]() .. kept[2]() .. kept[3]()"));
+
+            LuaState L = new LuaState();
+            L.Stack.Values[0] = (LuaClosure)Compiled.Run(L, "local a, b = 'one', 'two'; return function() return a .. b end")[0];
+            L.Stack.Base = L.Stack.Top = 1;
+            Assert.Equal("one", L.Stack.tostring(L.Stack.upvalueindex(1)));
+            Assert.Equal("two", L.Stack.tostring(L.Stack.upvalueindex(2)));
         }
 
         [Fact]
@@ -382,6 +389,8 @@ namespace XNua.Tests
             object[] args = new object[4];
             Assert.Equal(5, d.callFunction(args, new object[] { 2, 3 }, new[] { 1, 3 }));
             Assert.Equal(new object[] { null, 6.0, null, "23" }, args);
+            d.returnTypes = new[] { typeof(int) };
+            Assert.Equal(5, d.callFunction(args, new object[] { 2, 3 }, new int[0]));
         }
     }
 }

@@ -263,6 +263,7 @@ namespace XNua.Tests
             double now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             foreach (LuaValue[] args in new[] { new LuaValue[] { NilClass.Instance }, new LuaValue[0], new LuaValue[] { new LuaTable() } })
                 Assert.InRange((double)Lua.CallV(L, G("os")["time"], args)[0], now - 10, now + 10);
+            Assert.Throws<RuntimeException>(() => Lua.CallV(L, G("os")["time"], 5.0));
         }
 
         [Fact]
@@ -332,6 +333,8 @@ namespace XNua.Tests
                 t["a"] = 1.0;
                 t["b"] = 2.0;
                 t[key] = value;
+                // An entry whose key and value nothing else holds: the collection takes it.
+                new Action(() => t[new LuaTable()] = new LuaTable())();
                 meta[MetaMethods.Mode] = mode;
                 t.Metatable = meta;
                 t["a"] = 3.0;
@@ -344,6 +347,8 @@ namespace XNua.Tests
                 for (LuaValue[] r = Lua.Run(L, G("next").O, t, NilClass.Instance); r.Length == 2 && sum < 1000; r = Lua.Run(L, G("next").O, t, r[0]))
                     sum += r[1].O == null ? r[1].N : 100;
                 Assert.Equal(105.0, sum);
+                t.Metatable = meta;
+                Assert.Same(value, t[key].O);
             }
         }
 
@@ -391,6 +396,34 @@ namespace XNua.Tests
             Assert.Equal(9, L.Stack.Top);
             Assert.Equal(5, L.Stack.Base);
             Assert.Same(NilClass.Instance, t["w"].O);
+
+            L.Stack.Top = L.Stack.Values.Length - 1;
+            Assert.Equal("got 2", t[L, "k"].CLRObject);
+            int full = L.Stack.Top = L.Stack.Values.Length - 1;
+            t[L, "w"] = 3.0;
+            Assert.Equal(3.0, newIndex.Args[2].N);
+            Assert.Equal(full, L.Stack.Top);
+        }
+
+        [Fact]
+        public void StackIndicesFromTheTopAndInlineNumbers()
+        {
+            LuaTable withN = Lua.Table("a", "b"), plain = Lua.Table("a", "b");
+            withN["n"] = 7.0;
+            L.Stack.Base = 2;
+            L.Stack.Values[2] = 1.5;
+            L.Stack.Values[3] = withN;
+            L.Stack.Values[4] = plain;
+            L.Stack.Top = 5;
+            Assert.False(L.Stack.isstring(1));
+            Assert.False(L.Stack.isuserdata(1));
+            Assert.Equal(7, L.Stack.aux_getn(-2));
+            L.Stack.aux_setn(-2, 4);
+            Assert.Equal(4.0, withN["n"].N);
+            L.Stack.aux_setn(-1, 9);
+            Assert.Equal(9, plain.SizeN);
+            Assert.Same(NilClass.Instance, plain["n"].O);
+            Assert.Equal(5, L.Stack.Top);
         }
 
         [Fact]
