@@ -1,8 +1,6 @@
 using System;
 using XNua.LuaParser;
-using XNua;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -23,15 +21,15 @@ internal unsafe delegate int lua_Chunkwriter(lua_State* L, void* p, uint size, v
 internal static class LuaNative
 {
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* lua_topointer(lua_State* arg0, int arg1);
+    public static extern unsafe void* lua_topointer(lua_State* L, int idx);
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void lua_remove(lua_State* arg0, int arg1);
+    public static extern unsafe void lua_remove(lua_State* L, int idx);
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* lua_tostring(lua_State* arg0, int arg1);
+    public static extern unsafe sbyte* lua_tostring(lua_State* L, int idx);
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lua_gettop(lua_State* arg0);
+    public static extern unsafe int lua_gettop(lua_State* L);
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void lua_close(lua_State* arg0);
+    public static extern unsafe void lua_close(lua_State* L);
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
     public static extern unsafe lua_State* lua_open();
     [DllImport("lua50"), SuppressUnmanagedCodeSecurity]
@@ -42,7 +40,7 @@ internal static class LuaNative
     internal static unsafe sbyte* ReadChunk(lua_State* L, void* u, uint* size)
     {
         // The userdata is a LoadFx: the buffer, its length and an "already served" flag.
-        XNua.LuaParser.LoadFx* fx = (XNua.LuaParser.LoadFx*)u;
+        LoadFx* fx = (LoadFx*)u;
         // Lua keeps calling the reader until it returns null or a zero size, so the whole buffer
         // is handed over on the first call and every later call ends the stream.
         if (!fx->Served)
@@ -100,13 +98,11 @@ namespace XNua.LuaParser
         {
             get
             {
-				global::Proto* proto = this.proto;
-				return proto;
+                return this.proto;
             }
             set
             {
-				global::Proto* proto = value;
-                this.proto = proto;
+                this.proto = value;
             }
         }
     }
@@ -127,13 +123,11 @@ namespace XNua.LuaParser
         {
             get
             {
-                string text = this.lineNum;
-                return text;
+                return this.lineNum;
             }
             set
             {
-                string text = value;
-                this.lineNum = text;
+                this.lineNum = value;
             }
         }
 
@@ -141,13 +135,11 @@ namespace XNua.LuaParser
         {
             get
             {
-                string str = this.messageText;
-                return str;
+                return this.messageText;
             }
             set
             {
-                string text = value;
-                this.messageText = text;
+                this.messageText = value;
             }
         }
     }
@@ -183,15 +175,11 @@ namespace XNua.LuaParser
             }
         }
 
-        public unsafe ProtoWrapper ParseFile(string filename)
+        public ProtoWrapper ParseFile(string filename)
         {
-            string input = null;
             // The whole file is read into memory, and the file name is passed on as the chunk name
             // used in error messages.
-            input = File.ReadAllText(filename);
-            ProtoWrapper wrapper;
-            wrapper = ParseString(input, filename);
-            return wrapper;
+            return ParseString(File.ReadAllText(filename), filename);
         }
 
         /// <summary>
@@ -200,21 +188,17 @@ namespace XNua.LuaParser
         /// </summary>
         public void ByteCodeToIL(Stream input, string filepath)
         {
-            string str;
-            string str2 = null;
-            str = null;
-            string str3 = null;
-            str2 = Path.GetFileNameWithoutExtension(filepath);
-            str = Path.GetExtension(filepath);
-            str3 = Path.GetDirectoryName(filepath);
-            XNuaCompiler.ProduceAssembly(input, str3, str2, str);
+            string name = Path.GetFileNameWithoutExtension(filepath);
+            string extension = Path.GetExtension(filepath);
+            string directory = Path.GetDirectoryName(filepath);
+            XNuaCompiler.ProduceAssembly(input, directory, name, extension);
         }
 
         /// <summary>
         /// No finalizer is declared, so the native state is closed only when Dispose is called
         /// explicitly.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
