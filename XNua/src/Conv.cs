@@ -133,7 +133,7 @@ namespace XNua
 
     static LuaValue getAsSbyte (object val)
     {
-      return new LuaValue ((double) (sbyte) val);
+      return new LuaValue ((sbyte) val);
     }
 
     static object getAsByte (ref LuaValue val)
@@ -146,7 +146,7 @@ namespace XNua
 
     static LuaValue getAsByte (object val)
     {
-      return new LuaValue ((double) (byte) val);
+      return new LuaValue ((byte) val);
     }
 
     static object getAsShort (ref LuaValue val)
@@ -159,7 +159,7 @@ namespace XNua
 
     static LuaValue getAsShort (object val)
     {
-      return new LuaValue ((double) (short) val);
+      return new LuaValue ((short) val);
     }
 
     static object getAsUshort (ref LuaValue val)
@@ -172,7 +172,7 @@ namespace XNua
 
     static LuaValue getAsUshort (object val)
     {
-      return new LuaValue ((double) (ushort) val);
+      return new LuaValue ((ushort) val);
     }
 
     static object getAsInt (ref LuaValue val)
@@ -185,7 +185,7 @@ namespace XNua
 
     static LuaValue getAsInt (object val)
     {
-      return new LuaValue ((double) (int) val);
+      return new LuaValue ((int) val);
     }
 
     static object getAsUint (ref LuaValue val)
@@ -198,7 +198,7 @@ namespace XNua
 
     static LuaValue getAsUint (object val)
     {
-      return new LuaValue ((double) (uint) val);
+      return new LuaValue ((uint) val);
     }
 
     static object getAsLong (ref LuaValue val)
@@ -211,7 +211,7 @@ namespace XNua
 
     static LuaValue getAsLong (object val)
     {
-      return new LuaValue ((double) (long) val);
+      return new LuaValue ((long) val);
     }
 
     static object getAsUlong (ref LuaValue val)
@@ -224,7 +224,7 @@ namespace XNua
 
     static LuaValue getAsUlong (object val)
     {
-      return new LuaValue ((double) (ulong) val);
+      return new LuaValue ((ulong) val);
     }
 
     static object getAsDouble (ref LuaValue val)
@@ -250,7 +250,7 @@ namespace XNua
 
     static LuaValue getAsChar (object val)
     {
-      return new LuaValue ((double) (char) val);
+      return new LuaValue ((char) val);
     }
 
     static object getAsFloat (ref LuaValue val)
@@ -263,7 +263,7 @@ namespace XNua
 
     static LuaValue getAsFloat (object val)
     {
-      return new LuaValue ((double) (float) val);
+      return new LuaValue ((float) val);
     }
 
     static object getAsDecimal (ref LuaValue val)
@@ -271,14 +271,14 @@ namespace XNua
       // Goes through double, so a value with more than about 15 significant digits loses
       // precision.
       if (val.O == null)
-        return (decimal) (double) val.N;
+        return (decimal) val.N;
       else
         return null;
     }
 
     static LuaValue getAsDecimal (object val)
     {
-      return new LuaValue ((double) (double) (decimal) val);
+      return new LuaValue ((double) (decimal) val);
     }
 
     static LuaValue getAsValue (object val)
@@ -422,7 +422,7 @@ namespace XNua
 
     static void setAsNumberFromDecimal (LuaState L, int index, object val)
     {
-      L.Stack.Values[index].N = (double) (double) (decimal) val;
+      L.Stack.Values[index].N = (double) (decimal) val;
       L.Stack.Values[index].O = null;
     }
 
@@ -431,8 +431,7 @@ namespace XNua
     /// </summary>
     static void setAsValue (LuaState L, int index, object val)
     {
-      LuaValue v = (LuaValue) val;
-      L.Stack.Values[index] = v;
+      L.Stack.Values[index] = (LuaValue) val;
     }
 
     /// <summary>

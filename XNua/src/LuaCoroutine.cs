@@ -53,7 +53,7 @@ namespace XNua
 
             try
             {
-                ((LuaReference)mainFunction).Call(coState, -1, 1);
+                mainFunction.Call(coState, -1, 1);
             }
             catch (RuntimeException e)
             {

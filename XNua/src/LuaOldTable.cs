@@ -80,7 +80,7 @@ namespace XNua
 					continue;
 
 				// if it's both, we need we need to put both weak references
-				if(oldWeakKeys && oldWeakValues!=false)
+				if(oldWeakKeys && oldWeakValues)
 				{
 					// Entries stored by a weak table hold WeakReference objects, so the targets
 					// are unwrapped here before reinsertion.

@@ -354,7 +354,7 @@ namespace XNua {
         /// </summary>
         /// <param name="n">O número a ser colocado</param>
         public void pushnumber(double n) {
-            Values[Top++] = (LuaValue)n;
+            Values[Top++] = n;
         }
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace XNua {
         /// </summary>
         public void gettable(int idx) {
             LuaValue? o1 = A_indexAcceptable(idx);
-            Values[Top - 1] = (o1 == null || !o1.Value.IsReference || o1.Value.O.Tag != LuaTypes.LUA_TTABLE) ? (LuaValue)NilClass.Instance : (LuaValue)o1.Value.O;
+            Values[Top - 1] = (o1 == null || !o1.Value.IsReference || o1.Value.O.Tag != LuaTypes.LUA_TTABLE) ? NilClass.Instance : o1.Value.O;
         }
 
         /// <summary>
@@ -415,7 +415,7 @@ namespace XNua {
                 Values[Top++] = NilClass.Instance;
             } else {
                 LuaTable t = (LuaTable)o1.Value.O;
-                Values[Top++] = t[(LuaValue)(double)n];
+                Values[Top++] = t[(double)n];
             }
         }
 

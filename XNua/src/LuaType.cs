@@ -11,9 +11,8 @@ namespace XNua {
         /// the caller.
         /// </summary>
         public override int Execute(LuaState L) {
-            int i = 1;
             int end = L.Stack.Top - 1;
-            L.Stack[end] = L.Stack.typename(i);
+            L.Stack[end] = L.Stack.typename(1);
             return 1;
         }
     }

@@ -13,7 +13,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Abs(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Abs(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -26,7 +26,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Acos(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Acos(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -39,7 +39,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Asin(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Asin(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -52,7 +52,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Atan(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Atan(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -66,7 +66,7 @@ namespace XNua {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
             // The first argument is y and the second is x, following Math.Atan2(y, x).
-            L.Stack[last] = (double)Math.Atan2(L.Stack[firstArg].ToNumber(),
+            L.Stack[last] = Math.Atan2(L.Stack[firstArg].ToNumber(),
                 L.Stack[firstArg + 1].ToNumber());
             return 1;
         }
@@ -80,7 +80,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Ceiling(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Ceiling(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -93,7 +93,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Cos(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Cos(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -107,7 +107,7 @@ namespace XNua {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
             // Dividing by PI/180 converts radians to degrees: PI gives 180.
-            L.Stack[last] = (double)(L.Stack[firstArg].ToNumber() / (Math.PI / 180));
+            L.Stack[last] = L.Stack[firstArg].ToNumber() / (Math.PI / 180);
             return 1;
         }
     }
@@ -120,7 +120,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Exp(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Exp(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -133,7 +133,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Floor(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Floor(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -147,7 +147,7 @@ namespace XNua {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
             // Natural logarithm. Zero gives -Infinity and a negative input gives NaN.
-            L.Stack[last] = (double)Math.Log(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Log(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }
@@ -160,7 +160,7 @@ namespace XNua {
         public override int Execute(LuaState L) {
             int firstArg = L.Stack.Base;
             int last = L.Stack.Top - 1;
-            L.Stack[last] = (double)Math.Log10(L.Stack[firstArg].ToNumber());
+            L.Stack[last] = Math.Log10(L.Stack[firstArg].ToNumber());
             return 1;
         }
     }

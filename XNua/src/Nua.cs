@@ -207,7 +207,7 @@ namespace XNua
       // Equals, where references may override equality.
       return (v1.O == null) ? ((v2.O == null) && (v1.N == v2.N)) :
           ((v2.O != null) && (v1.O.Tag == LuaTypes.LUA_TSTRING) && (v2.O.Tag == LuaTypes.LUA_TSTRING)) ?
-          (((LuaString) v1.O).s == ((LuaString) v2.O).s) : ((v1.O == v2.O) ? true : false);
+          (((LuaString) v1.O).s == ((LuaString) v2.O).s) : (v1.O == v2.O);
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ namespace XNua
     {
       return (v1.O == null) ? ((v2.O != null) || (v1.N != v2.N)) :
           ((v2.O != null) && (v1.O.Tag == LuaTypes.LUA_TSTRING) && (v2.O.Tag == LuaTypes.LUA_TSTRING)) ?
-          (((LuaString) v1.O).s != ((LuaString) v2.O).s) : ((v1.O != v2.O) ? true : false);
+          (((LuaString) v1.O).s != ((LuaString) v2.O).s) : (v1.O != v2.O);
     }
 
     public LuaTypes type

@@ -15,17 +15,16 @@ namespace XNua
     public override int Execute (LuaState L)
     {
       // Get all numbers
-      int b = L.Stack.Base;
       int top = L.Stack.Top - 1;
 
       // Get maximum
-      double min = (L.Stack[L.Stack.Base]).ToNumber ();
+      double max = (L.Stack[L.Stack.Base]).ToNumber ();
 
       for (int i = L.Stack.Base + 1; i < L.Stack.Top; i++)
-        min = Math.Max (min, (L.Stack[i]).ToNumber ());
+        max = Math.Max (max, (L.Stack[i]).ToNumber ());
 
       // Return only one value
-      L.Stack[top] = min;
+      L.Stack[top] = max;
 
       return 1;
     }
@@ -42,7 +41,6 @@ namespace XNua
     public override int Execute (LuaState L)
     {
       // Get all numbers
-      int b = L.Stack.Base;
       int top = L.Stack.Top - 1;
 
       // Get minimum
@@ -356,7 +354,7 @@ namespace XNua
       int top = L.Stack.Top - 1;
 
       // Do raw equality
-      L.Stack[top] = L.Stack.rawequal (1, 2) ? ((LuaReference) TrueClass.Instance) : ((LuaReference) FalseClass.Instance);
+      L.Stack[top] = L.Stack.rawequal (1, 2) ? (LuaReference) TrueClass.Instance : FalseClass.Instance;
 
       // Return only one value
       return 1;
@@ -422,7 +420,6 @@ namespace XNua
     public override int Execute (LuaState L)
     {
       int b = L.Stack.Base;
-      int top = L.Stack.Top;
 
       double size = L.Stack[b + 1].ToNumber ();
 
